@@ -1,0 +1,10 @@
+using System;
+using UnityEngine;
+using Random = UnityEngine.Random;
+
+/// <summary>
+/// Holds no data or behaviour.
+/// </summary>
+public class CoinSetting : MonoBehaviour
+{
+}

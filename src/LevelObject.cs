@@ -1,0 +1,6 @@
+/// <summary>
+/// A pooled object placed in a level.
+/// </summary>
+public class LevelObject : PoolableObject
+{
+}

@@ -220,10 +220,11 @@ public class CoinController : MonoBehaviour {
     // callbacks from unity engine
 
     private void OnEnable() {
-        // A pooled group may be reused, so leftover coin references are dropped before going
-        // PreActive.
+        // A pooled group may be reused, so leftover coin references and positions are dropped
+        // before going PreActive.
         CoinScriptList.Clear();
 		CoinTList.Clear();
+		CoinPosList.Clear();
         SetState(State.PreActive);
     }
 	
@@ -293,11 +294,10 @@ public class CoinController : MonoBehaviour {
     // static serializer for all instances of this class
     public static XmlElement GetXml(XmlDocument doc, Transform coinGroupRoot) {
 		// refresh container
+		CoinControllerList.Clear();
 		foreach (Transform t in coinGroupRoot) {
 			CoinController c = t.GetComponent<CoinController>();
 			if (c != null) {
-				// Adds every child controller to the static list without clearing it first, so
-				// entries already held stay and may repeat in the count and nodes.
 				CoinControllerList.Add(c);
 			}
 		}

@@ -1038,9 +1038,8 @@ public class TerrainEdge : MonoBehaviour
         Transform cpAnchorT = transform.Find("Control points");
 
         XmlNode cpAnchorN = edgeNode.SelectSingleNode(ControlPointsTag);
-        // minX and maxX are widened using local control-point x values. The level offset is added
-        // only once at the end, so the caller has to reset them (the static loader does) before
-        // the first edge.
+        // minX and maxX are widened using local control-point x values. The static loader resets
+        // them before the first edge and adds the level offset once, after the last edge.
         List<Vector2> cpPosList = Utils.Vector2ListfromString(cpAnchorN.Attributes[AttrData].Value, 0f, 0f);
         foreach (Vector2 v in cpPosList)
         {
@@ -1055,6 +1054,8 @@ public class TerrainEdge : MonoBehaviour
         {
             ColliderSplitterPosList = Utils.Vector3ListfromString(colSplitterAttr.Value);
         }
+        else
+            ColliderSplitterPosList.Clear();
 
         XmlNode wsActorN = edgeNode.SelectSingleNode(WallSettingsListTag);
         List<int> wIdList = new List<int>();
@@ -1214,8 +1215,6 @@ public class TerrainEdge : MonoBehaviour
             gameObject.layer = LayerMask.NameToLayer(isActiveEdge ? "ActiveTerrain" : "InactiveTerrain");
         }
         
-        minX += LevelXmlGenerator.Instance.LevelPositionOffset.x;
-        maxX += LevelXmlGenerator.Instance.LevelPositionOffset.x;
     }
 
     public static void LoadFromXml(XmlNode edgeRootNode, Transform edgeRoot, Vector3 origin, bool isActiveEdge, string sortingLayerName, ref float minX, ref float maxX)
@@ -1272,6 +1271,8 @@ public class TerrainEdge : MonoBehaviour
                 }
             }
         }
+        minX += LevelXmlGenerator.Instance.LevelPositionOffset.x;
+        maxX += LevelXmlGenerator.Instance.LevelPositionOffset.x;
     }
     #endregion
 

@@ -822,12 +822,19 @@ public class TerrainEdge : MonoBehaviour
     {
         List<List<Vector2>> colPosList = new List<List<Vector2>>();
         bool hasColSplitter = ColliderSplitterPosList.Count > 0;
+        // EdgeCollider2D points are in local space, so the edge's world position is subtracted.
+        // This changes EdgeColVerticies in place, so after this they stay local.
+        // GetEdgeDirectionAt depends on that and adds the position back.
+        for (int j = 0; j < EdgeColVerticies.Count; j++)
+        {
+            EdgeColVerticies[j] -= new Vector2(transform.position.x, transform.position.y);
+        }
         if (hasColSplitter)
         {
             int prevId = 0, newId = 0;
             for (int j = 0; j < ColliderSplitterPosList.Count; j++)
             {
-                Vector2 v = new Vector2(ColliderSplitterPosList[j].x, ColliderSplitterPosList[j].y);
+                Vector2 v = new Vector2(ColliderSplitterPosList[j].x - transform.position.x, ColliderSplitterPosList[j].y - transform.position.y);
                 float minLen = float.MaxValue;
                 newId = -1;
                 for (int k = 0; k < EdgeColVerticies.Count; k++)
@@ -867,15 +874,6 @@ public class TerrainEdge : MonoBehaviour
                     // active at a time.
                     colActivatorT.GetComponent<EdgeColliderActivator>().ColliderToDeActivate = prevCol;
                 }
-
-                for (int j = 0; j < cPos.Count; j++)
-                {
-                    // EdgeCollider2D points are in local space, so the edge's world position is
-                    // subtracted. In the no-splitter branch this changes EdgeColVerticies in
-                    // place, so after this they stay local. GetEdgeDirectionAt depends on that and
-                    // adds the position back.
-                    cPos[j] -= new Vector2(transform.position.x, transform.position.y);
-                }
                 EdgeCollider2D col = gameObject.AddComponent<EdgeCollider2D>();
                 col.points = cPos.ToArray();
                 col.sharedMaterial = TerrainMaker.Instance.GrassMaterial;
@@ -887,10 +885,6 @@ public class TerrainEdge : MonoBehaviour
         }
         else
         {
-            for (int j = 0; j < EdgeColVerticies.Count; j++)
-            {
-                EdgeColVerticies[j] -= new Vector2(transform.position.x, transform.position.y);
-            }
             EdgeCollider2D col = gameObject.AddComponent<EdgeCollider2D>();
             col.points = EdgeColVerticies.ToArray();
             col.sharedMaterial = TerrainMaker.Instance.GrassMaterial;

@@ -194,8 +194,11 @@ public class TerrainEdge : MonoBehaviour
                 List<GameObject> children = new List<GameObject>();
                 foreach (Transform root in rootList)
                 {
+                    // Only this pass's objects, by their tag: while level testing the segments
+                    // share their root with the Road_N, BackWall and FrontWall groups.
                     foreach (Transform t in root)
-                        children.Add(t.gameObject);
+                        if (t.tag == typeName)
+                            children.Add(t.gameObject);
                 }
 
                 // Clean up all other children

@@ -10,7 +10,7 @@ using static Helpers;
 // public methods as the game does.
 public class ChainTests
 {
-    private readonly Scene Level = Scene.Build();
+    private readonly Scene World = Scene.Build();
     private ChainPivot Pivot;
     private Rigidbody2D PivotRB;
     private Rigidbody2D[] Links;
@@ -255,7 +255,7 @@ public class ChainTests
         Assert.Equal("platform_cap", expE.GetAttribute("r_cap_tex"));
         Assert.Equal("1", expE.GetAttribute("is_collidable"));
 
-        Level.Level.LevelPositionOffset = new Vector3(100, 0, 0);
+        World.Level.LevelPositionOffset = new Vector3(100, 0, 0);
         ChainAttachable loaded = MakeObject("Crate", ChainAttachable.Type.Crate, Vector3.zero);
         loaded.LoadFromXml(saved);
         Assert.Equal(new Vector3(103, 4, HelperData.ChainAttachObjectZ), loaded.transform.position);
@@ -303,13 +303,13 @@ public class ChainTests
         crate.CleanUp();
         RunFrames(1);
         foreach (Transform t in new[] { marker, anchorPoint, exp })
-            Assert.Same(Level.Pools.transform, t.parent);
+            Assert.Same(World.Pools.transform, t.parent);
         Assert.Empty(crate.GetComponents<HingeJoint2D>());
         Assert.Empty(crate.GetComponents<DistanceJoint2D>());
         Assert.Null(crate.GetComponent<Rigidbody2D>());
         Assert.True(oldRB == null);
 
-        Level.Level.IsLevelLoadedFromXml = true;
+        World.Level.IsLevelLoadedFromXml = true;
         crate.gameObject.SetActive(false);
         crate.gameObject.SetActive(true);
         Rigidbody2D rb = crate.GetComponent<Rigidbody2D>();
@@ -333,7 +333,7 @@ public class ChainTests
         ChainAttachable obj = MakeObject(tag, ChainAttachable.Type.WoodPlank, Vector3.zero);
         obj.IsPreMade = isPreMade;
         obj.GetComponent<Rigidbody2D>().mass = 7f;
-        Level.Level.IsLevelLoadedFromXml = true;
+        World.Level.IsLevelLoadedFromXml = true;
         obj.gameObject.SetActive(false);
         obj.gameObject.SetActive(true);
         Assert.Equal(mass, obj.GetComponent<Rigidbody2D>().mass);
@@ -393,7 +393,7 @@ public class ChainTests
         Assert.Equal(3, exp.transform.Cast<Transform>().Count(t => t.tag == "edge_segment"));
 
         exp.ReturnToPool();
-        Assert.Same(Level.Pools.transform, exp.transform.parent);
+        Assert.Same(World.Pools.transform, exp.transform.parent);
         Assert.Equal(new[] { "LT", "RT" }, exp.transform.Cast<Transform>().Select(t => t.name));
     }
 

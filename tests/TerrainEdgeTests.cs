@@ -216,16 +216,20 @@ public class TerrainEdgeTests
         Assert.InRange(Children(scene.CoinRoot)[0].Find("min").position.x, 120f, 160f);
     }
 
-    [Fact]
-    public void CleanReturnsEverythingToThePoolsAndAReusedEdgeDropsOldSplitters()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CleanReturnsEverythingToThePoolsAndAReusedEdgeDropsOldSplitters(bool isLevelTesting)
     {
         Scene scene = Scene.Build();
+        scene.Level.IsLevelTesting = isLevelTesting;
         XmlElement level = LevelXml();
         scene.Load(level);
         RunFrames(160);
         Transform road = scene.EdgeRoot.GetChild(0);
         Transform vehicle = Children(road).First(t => t.tag == "DecorVehicle");
-        Transform segment = road.Find("Meshes").Find("Road_0").GetChild(0);
+        Transform meshes = road.Find("Meshes");
+        Transform segment = Children(meshes).Concat(Children(meshes.Find("Road_1"))).First(t => t.tag == "edge_segment");
         Transform cp = road.Find("Control points").GetChild(0);
 
         foreach (Transform edgeT in Children(scene.EdgeRoot))

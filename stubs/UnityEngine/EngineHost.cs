@@ -196,16 +196,11 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? ((Component)original).gameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject copy = CloneTree(source, map);
+            // the copy wakes up, as an activation does, once all its fields are set
+            copy.activeSelf = false;
             foreach (KeyValuePair<Object, Object> pair in map)
                 if (pair.Key is Component c) CopyFields(c, (Component)pair.Value, map);
-            if (copy.activeInHierarchy)
-            {
-                List<GameObject> tree = new List<GameObject>();
-                Collect(copy.transform, tree);
-                foreach (GameObject go in tree)
-                    if (go.activeInHierarchy)
-                        foreach (Component c in go.Components.ToArray()) Enable(c);
-            }
+            copy.SetActive(source.activeSelf);
             return map[original];
         }
 

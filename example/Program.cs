@@ -70,7 +70,8 @@ public static class Program
                 if (wall != null)
                     Console.WriteLine("  wall marker ({0}, {1}) at {2}", wall.WallType, wall.TexName, cp.position);
                 if (traffic != null)
-                    Console.WriteLine("  traffic generator at {0}, heading {1} to {2}", cp.position, traffic.IsLeft ? "left" : "right", traffic.TargetT.position);
+                    Console.WriteLine("  traffic generator at {0}, heading {1}{2}", cp.position, traffic.IsLeft ? "left" : "right",
+                        traffic.TargetT != null ? " to " + traffic.TargetT.position : ", no target");
             }
             Console.Write("  collider parts: {0} ({1} enabled)", cols.Length, Array.FindAll(cols, c => c.enabled).Length);
             foreach (EdgeCollider2D col in cols)

@@ -154,11 +154,10 @@ public class ExpandableLO : LevelObject
         e.SetAttribute("cap_w", string.Format("{0:0.000}", CapW));
         e.SetAttribute("coll_h_scale", string.Format("{0:0.000}", ColliderHeightScale));
 
-        // Assigned textures are required here; LoadFromXml clears them, so saving a loaded object
-        // needs them set again.
-        e.SetAttribute("main_tex", MainTex.name);
-        e.SetAttribute("l_cap_tex", LCapTex.name);
-        e.SetAttribute("r_cap_tex", RCapTex.name);
+        // LoadFromXml clears the texture references, so a loaded object writes the names it read.
+        e.SetAttribute("main_tex", (MainTex == null) ? MainTexName : MainTex.name);
+        e.SetAttribute("l_cap_tex", (LCapTex == null) ? LCapTexName : LCapTex.name);
+        e.SetAttribute("r_cap_tex", (RCapTex == null) ? RCapTexName : RCapTex.name);
 
         // convert bool to string
         string isCollidable = IsCollidable == true ? "1" : "0";

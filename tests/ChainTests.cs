@@ -376,10 +376,10 @@ public class ChainTests
         Assert.Equal(7f, exp.MinX);
         Assert.Equal(13f, exp.MaxX);
 
-        exp.MainTex = new Texture2D(1, 1) { name = "platform" };
-        exp.LCapTex = exp.RCapTex = new Texture2D(1, 1) { name = "platform_cap" };
+        // loaded, it has texture names and no textures
         XmlElement e = new XmlDocument().CreateElement("exp_obj");
         exp.AddXmlAttributes(ref e);
+        Assert.Equal(new[] { "platform", "platform_cap", "" }, new[] { "main_tex", "l_cap_tex", "r_cap_tex" }.Select(e.GetAttribute));
         XmlElement expected = ExpandableXml("1");
         foreach (string name in new[] { "l_local_pos", "r_local_pos", "height", "u_scale", "cap_w", "coll_h_scale", "is_collidable", "is_oblique" })
             Assert.Equal(Utils.Vector3FromString(expected.GetAttribute(name) + ",0,0"), Utils.Vector3FromString(e.GetAttribute(name) + ",0,0"));

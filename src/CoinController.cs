@@ -304,13 +304,14 @@ public class CoinController : MonoBehaviour {
 
 		// create the root node
 		XmlElement coinGroupListNode = doc.CreateElement("coin_group_list");
-		coinGroupListNode.SetAttribute("count", CoinControllerList.Count.ToString());
+		// Curve groups are not written: their edge makes them again from its coin_gen_ids on load.
+		List<CoinController> savedList = CoinControllerList.FindAll(c => c.MyType != Type.Curve);
+		coinGroupListNode.SetAttribute("count", savedList.Count.ToString());
 		
 		// create corresponding child nodes
-		foreach (CoinController controller in CoinControllerList) {
+		foreach (CoinController controller in savedList) {
 			XmlElement groupNode = (XmlElement)coinGroupListNode.AppendChild(doc.CreateElement("coin_controller"));
-			// Only diagonal or not is saved; Curve groups are written as is_diagonal="0" and
-			// reload as Box.
+			// Only diagonal or not is saved.
 			groupNode.SetAttribute("is_diagonal", controller.IsDiagonal ? "1" : "0");
 			// Positions are written with two decimals, so reloaded corners may shift by up to
 			// 0.005.

@@ -122,6 +122,8 @@ public class CoinTests
         Assert.Equal(new Vector3(22, 0, HelperData.CoinZ), group.Find("max").position);
         MoveHeroTo(scene, 2f);
         Assert.Equal(points, CoinsOf(group).Select(c => (Vector2)c.position));
+        // its edge makes it again on load, so a saved level holds no copy of it
+        Assert.Equal("0", CoinController.GetXml(new XmlDocument(), scene.CoinRoot).GetAttribute("count"));
     }
 
     [Fact]

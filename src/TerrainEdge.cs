@@ -292,8 +292,8 @@ public class TerrainEdge : MonoBehaviour
                         ColliderSplitterPosList.Add(new Vector2(t.position.x, t.position.y));
                     }
                 }
+                NodeInfoList.Add(n);
             }
-            NodeInfoList.Add(n);
         }
 
     }

@@ -491,10 +491,10 @@ public class TerrainEdge : MonoBehaviour
                     // half-height above the centre line. With EdgeH 3 and ratio 0.1 that is 0.3
                     // units up the normal.
                     EdgeColVerticies.Add(EdgeMeshPosList[prevVertId] + PerpVecDataList[prevVertId].Up * EdgeH * EdgeSurfaceHeightRatio + offsetV);
-                    if(i==(PerpVecDataList.Count-1) && CapColliderOn)
+                    if(i==(PerpVecDataList.Count-1))
                     {
                         int lastIndex = EdgeMeshPosList.Count - 1;
-                        offsetV = (EdgeMeshPosList[lastIndex] - EdgeMeshPosList[lastIndex-1]).normalized * EdgeW * 0.8f;
+                        offsetV = CapColliderOn ? (EdgeMeshPosList[lastIndex] - EdgeMeshPosList[lastIndex-1]).normalized * EdgeW * 0.8f : Vector2.zero;
                         EdgeColVerticies.Add(EdgeMeshPosList[currId] + PerpVecDataList[currId].Up * EdgeH*EdgeSurfaceHeightRatio + offsetV);
                     }
 

@@ -298,7 +298,10 @@ public class TerrainEdgeTests
     {
         Scene scene = Scene.Build();
         scene.Level.LevelPositionOffset = new Vector3(10, 0, 0);
-        Transform[] edges = LoadEdges(scene, LevelXml().SelectSingleNode("edge_list"));
+        XmlNode edgeList = LevelXml().SelectSingleNode("edge_list");
+        // without cap colliders the second edge's collider still reaches its last control point
+        ((XmlElement)edgeList.LastChild).SetAttribute("cap_collider_on", "0");
+        Transform[] edges = LoadEdges(scene, edgeList);
         TerrainEdge road = edges[0].GetComponent<TerrainEdge>();
 
         // the split edge at x 10: flat, up, flat, down

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Collections;
 using System.Xml;
 
@@ -308,11 +309,11 @@ public class ChainAttachable : MonoBehaviour
         // The lookup order must match the Type enum order, since the enum value is the index; a
         // new type added before NumTypes needs a new entry here.
         attchElem.SetAttribute("id", oLookup[(int)ObjectTYpe]);
-        attchElem.SetAttribute("mass_perc", string.Format("{0:0.000}",massPerc));
+        attchElem.SetAttribute("mass_perc", string.Format(CultureInfo.InvariantCulture, "{0:0.000}",massPerc));
     
-        attchElem.SetAttribute("pos",      string.Format("{0:0.000}",transform.position.x)    + "," + string.Format("{0:0.000}",transform.position.y) + "," + string.Format("{0:0.000}",transform.position.z));
-        attchElem.SetAttribute("rotation", string.Format("{0:0.000}",transform.eulerAngles.x) + "," + string.Format("{0:0.000}",transform.eulerAngles.y) + "," + string.Format("{0:0.000}",transform.eulerAngles.z));
-        attchElem.SetAttribute("local_scale", string.Format("{0:0.000}",transform.localScale.x) + "," + string.Format("{0:0.000}",transform.localScale.y) + "," + string.Format("{0:0.000}",transform.localScale.z));
+        attchElem.SetAttribute("pos",      string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.position.x)    + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.position.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.position.z));
+        attchElem.SetAttribute("rotation", string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.eulerAngles.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.eulerAngles.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.eulerAngles.z));
+        attchElem.SetAttribute("local_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.localScale.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.localScale.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",transform.localScale.z));
 
         Rigidbody2D rb2D = transform.GetComponent<Rigidbody2D>();
 
@@ -325,7 +326,7 @@ public class ChainAttachable : MonoBehaviour
             } 
         } else if (gameObject.tag == "Weight") {
             // Save gravity scale
-            attchElem.SetAttribute("g_scale", string.Format("{0:0.000}", rb2D.gravityScale));            
+            attchElem.SetAttribute("g_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", rb2D.gravityScale));            
         }
 
         if (FloatsInWater) {
@@ -337,8 +338,8 @@ public class ChainAttachable : MonoBehaviour
         if (objT != null) {
             XmlElement expObjE = doc.CreateElement("exp_obj");
             attchElem.AppendChild(expObjE);
-            expObjE.SetAttribute("local_pos", string.Format("{0:0.000}",objT.localPosition.x) + "," + string.Format("{0:0.000}",objT.localPosition.y) + "," + string.Format("{0:0.000}",objT.localPosition.z));
-            expObjE.SetAttribute("local_scale", string.Format("{0:0.000}",objT.localScale.x) + "," + string.Format("{0:0.000}",objT.localScale.y) + "," + string.Format("{0:0.000}",objT.localScale.z));
+            expObjE.SetAttribute("local_pos", string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localPosition.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localPosition.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localPosition.z));
+            expObjE.SetAttribute("local_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localScale.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localScale.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}",objT.localScale.z));
             objT.GetComponent<ExpandableLO>().AddXmlAttributes(ref expObjE);
         }
         return attchElem;
@@ -359,7 +360,7 @@ public class ChainAttachable : MonoBehaviour
         massAttr = attachObjNode.Attributes["mass_perc"];
         if (massAttr != null) {
             // mass_perc scales the plank base mass for every type; e.g. 0.4 gives 5 × 0.4 = 2.
-            GetComponent<Rigidbody2D>().mass = PlankMass * float.Parse(massAttr.Value);
+            GetComponent<Rigidbody2D>().mass = PlankMass * float.Parse(massAttr.Value, CultureInfo.InvariantCulture);
         }
 
         if (gameObject.tag == "Crate") {
@@ -371,7 +372,7 @@ public class ChainAttachable : MonoBehaviour
             // Gravity for weight
             XmlAttribute gravScaleAttr = attachObjNode.Attributes["g_scale"];
             if (gravScaleAttr != null) {
-                gameObject.GetComponent<Rigidbody2D>().gravityScale = float.Parse(gravScaleAttr.Value);
+                gameObject.GetComponent<Rigidbody2D>().gravityScale = float.Parse(gravScaleAttr.Value, CultureInfo.InvariantCulture);
             }
         }
         // Floats in water

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -315,8 +316,8 @@ public class CoinController : MonoBehaviour {
 			groupNode.SetAttribute("is_diagonal", controller.IsDiagonal ? "1" : "0");
 			// Positions are written with two decimals, so reloaded corners may shift by up to
 			// 0.005.
-			groupNode.SetAttribute("min_point", string.Format("{0:0.00}", controller.MinT.position.x) + "," + string.Format("{0:0.00}", controller.MinT.position.y) + "," + string.Format("{0:0.00}", controller.MinT.position.z));
-			groupNode.SetAttribute("max_point", string.Format("{0:0.00}", controller.MaxT.position.x) + "," + string.Format("{0:0.00}", controller.MaxT.position.y) + "," + string.Format("{0:0.00}", controller.MaxT.position.z));
+			groupNode.SetAttribute("min_point", string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.z));
+			groupNode.SetAttribute("max_point", string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MaxT.position.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MaxT.position.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MaxT.position.z));
 		}
 
 		// return

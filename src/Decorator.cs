@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 
 /// <summary>
@@ -61,9 +62,9 @@ public class Decorator : PoolableObject {
 			XmlElement decoratorNode = (XmlElement)decoratorListNode.AppendChild(doc.CreateElement("decorator"));
 			// Position, rotation and scale are stored with three decimals as comma-separated
 			// x,y,z.
-			decoratorNode.SetAttribute("pos", string.Format("{0:0.000}", t.position.x) + "," + string.Format("{0:0.000}", t.position.y) + "," + string.Format("{0:0.000}", t.position.z));
-			decoratorNode.SetAttribute("rotation", string.Format("{0:0.000}", t.eulerAngles.x) + "," + string.Format("{0:0.000}", t.eulerAngles.y) + "," + string.Format("{0:0.000}", t.eulerAngles.z));
-			decoratorNode.SetAttribute("local_scale", string.Format("{0:0.000}", t.localScale.x) + "," + string.Format("{0:0.000}", t.localScale.y) + "," + string.Format("{0:0.000}", t.localScale.z));
+			decoratorNode.SetAttribute("pos", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.position.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.position.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.position.z));
+			decoratorNode.SetAttribute("rotation", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.eulerAngles.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.eulerAngles.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.eulerAngles.z));
+			decoratorNode.SetAttribute("local_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.localScale.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.localScale.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", t.localScale.z));
 			// Only the sprite name is stored, so SpriteStorage must resolve the same name on load.
 			decoratorNode.SetAttribute("name", t.GetComponent<SpriteRenderer>().sprite.name);
 		}

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Xml;
+using System.Globalization;
 
 [ExecuteInEditMode]
 public class ExpandableLO : LevelObject
@@ -147,12 +148,12 @@ public class ExpandableLO : LevelObject
     // parsers
     public void AddXmlAttributes(ref XmlElement e)
     {
-        e.SetAttribute("l_local_pos", string.Format("{0:0.000}", LT.localPosition.x) + "," + string.Format("{0:0.000}", LT.localPosition.y) + "," + string.Format("{0:0.000}", 0.0f));
-        e.SetAttribute("r_local_pos", string.Format("{0:0.000}", RT.localPosition.x) + "," + string.Format("{0:0.000}", RT.localPosition.y) + "," + string.Format("{0:0.000}", 0.0f));
-        e.SetAttribute("height", string.Format("{0:0.000}", H));
-        e.SetAttribute("u_scale", string.Format("{0:0.000}", UScale));
-        e.SetAttribute("cap_w", string.Format("{0:0.000}", CapW));
-        e.SetAttribute("coll_h_scale", string.Format("{0:0.000}", ColliderHeightScale));
+        e.SetAttribute("l_local_pos", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", LT.localPosition.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", LT.localPosition.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", 0.0f));
+        e.SetAttribute("r_local_pos", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", RT.localPosition.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", RT.localPosition.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.000}", 0.0f));
+        e.SetAttribute("height", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", H));
+        e.SetAttribute("u_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", UScale));
+        e.SetAttribute("cap_w", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", CapW));
+        e.SetAttribute("coll_h_scale", string.Format(CultureInfo.InvariantCulture, "{0:0.000}", ColliderHeightScale));
 
         // LoadFromXml clears the texture references, so a loaded object writes the names it read.
         e.SetAttribute("main_tex", (MainTex == null) ? MainTexName : MainTex.name);
@@ -175,11 +176,11 @@ public class ExpandableLO : LevelObject
         LT.localPosition = Utils.Vector3FromString(node.Attributes["l_local_pos"].Value);
         RT.localPosition = Utils.Vector3FromString(node.Attributes["r_local_pos"].Value);
 
-        // Parsed with the current culture, matching how the values were formatted when saved.
-        H = float.Parse(node.Attributes["height"].Value);
-        UScale = float.Parse(node.Attributes["u_scale"].Value);
-        CapW = float.Parse(node.Attributes["cap_w"].Value);
-        ColliderHeightScale = float.Parse(node.Attributes["coll_h_scale"].Value);
+        // Parsed with the invariant culture, as the values were formatted when saved.
+        H = float.Parse(node.Attributes["height"].Value, CultureInfo.InvariantCulture);
+        UScale = float.Parse(node.Attributes["u_scale"].Value, CultureInfo.InvariantCulture);
+        CapW = float.Parse(node.Attributes["cap_w"].Value, CultureInfo.InvariantCulture);
+        ColliderHeightScale = float.Parse(node.Attributes["coll_h_scale"].Value, CultureInfo.InvariantCulture);
         
         // set textures
         MainTexName = node.Attributes["main_tex"].Value;

@@ -2,6 +2,7 @@ using System.Xml;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -986,7 +987,7 @@ public class TerrainEdge : MonoBehaviour
                     }
                 }
                 
-                tGenE.SetAttribute(AttrTargetId, targetId.ToString());
+                tGenE.SetAttribute(AttrTargetId, targetId.ToString(CultureInfo.InvariantCulture));
             }
             if (NodeInfoList[i].IsCoinSettingOn)
             {
@@ -1000,17 +1001,17 @@ public class TerrainEdge : MonoBehaviour
 
         edgeE.SetAttribute(AttrMainTexName, MainTexture.name);
         edgeE.SetAttribute(AttrCapTexName, CapTexture.name);
-        edgeE.SetAttribute(AttrEdgeH, "" + EdgeH);
-        edgeE.SetAttribute(AttrSmoothness, "" + SmoothnessCheckAngle);
-        edgeE.SetAttribute(AttrEdgeZOffset, "" + ZOffset);
+        edgeE.SetAttribute(AttrEdgeH, EdgeH.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrSmoothness, SmoothnessCheckAngle.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrEdgeZOffset, ZOffset.ToString(CultureInfo.InvariantCulture));
 
-        edgeE.SetAttribute(AttrTopProjOffset, "" + TopProjOffset);
-        edgeE.SetAttribute(AttrTopProjH, "" + TopProjH);
-        edgeE.SetAttribute(AttrBottProjOffset, "" + BottomProjOffset);
-        edgeE.SetAttribute(AttrBottProjH, "" + BottomProjH);
+        edgeE.SetAttribute(AttrTopProjOffset, TopProjOffset.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrTopProjH, TopProjH.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrBottProjOffset, BottomProjOffset.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrBottProjH, BottomProjH.ToString(CultureInfo.InvariantCulture));
 
-        edgeE.SetAttribute(AttrEdgeSurfaceHeightRatio, "" + EdgeSurfaceHeightRatio);
-        edgeE.SetAttribute(AttrEdgeTexIncr, "" + EdgeTexIncr);
+        edgeE.SetAttribute(AttrEdgeSurfaceHeightRatio, EdgeSurfaceHeightRatio.ToString(CultureInfo.InvariantCulture));
+        edgeE.SetAttribute(AttrEdgeTexIncr, EdgeTexIncr.ToString(CultureInfo.InvariantCulture));
         edgeE.SetAttribute(AttrEdgeColliderOn, ColliderOn ? "1" : "0");
         edgeE.SetAttribute(AttrEdgeCapColliderOn, CapColliderOn ? "1" : "0");
         edgeE.SetAttribute(AttrEdgeType, Type.ToString());
@@ -1069,7 +1070,7 @@ public class TerrainEdge : MonoBehaviour
         foreach(XmlNode tGenTag in tGenActorN)
         {
             tGenIdList.Add(int.Parse(tGenTag.Attributes[AttrId].Value));
-            tGenTargetIdList.Add(int.Parse(tGenTag.Attributes[AttrTargetId].Value));
+            tGenTargetIdList.Add(int.Parse(tGenTag.Attributes[AttrTargetId].Value, CultureInfo.InvariantCulture));
             tGenIsDirLeftList.Add(string.Equals("1", tGenTag.Attributes[AttrIsDirLeft].Value));
         }
         TrafficGeneratorList.Clear();
@@ -1157,22 +1158,22 @@ public class TerrainEdge : MonoBehaviour
         IsActiveEdge = isActiveEdge;
         TextureName = edgeNode.Attributes[AttrMainTexName].Value;
         CapTextureName = edgeNode.Attributes[AttrCapTexName].Value;
-        EdgeH = float.Parse(edgeNode.Attributes[AttrEdgeH].Value);
-        SmoothnessCheckAngle = float.Parse(edgeNode.Attributes[AttrSmoothness].Value);
-        ZOffset = float.Parse(edgeNode.Attributes[AttrEdgeZOffset].Value);
+        EdgeH = float.Parse(edgeNode.Attributes[AttrEdgeH].Value, CultureInfo.InvariantCulture);
+        SmoothnessCheckAngle = float.Parse(edgeNode.Attributes[AttrSmoothness].Value, CultureInfo.InvariantCulture);
+        ZOffset = float.Parse(edgeNode.Attributes[AttrEdgeZOffset].Value, CultureInfo.InvariantCulture);
 
-        TopProjOffset = float.Parse(edgeNode.Attributes[AttrTopProjOffset].Value);
-        TopProjH = float.Parse(edgeNode.Attributes[AttrTopProjH].Value);
-        BottomProjOffset = float.Parse(edgeNode.Attributes[AttrBottProjOffset].Value);
-        BottomProjH = float.Parse(edgeNode.Attributes[AttrBottProjH].Value);
+        TopProjOffset = float.Parse(edgeNode.Attributes[AttrTopProjOffset].Value, CultureInfo.InvariantCulture);
+        TopProjH = float.Parse(edgeNode.Attributes[AttrTopProjH].Value, CultureInfo.InvariantCulture);
+        BottomProjOffset = float.Parse(edgeNode.Attributes[AttrBottProjOffset].Value, CultureInfo.InvariantCulture);
+        BottomProjH = float.Parse(edgeNode.Attributes[AttrBottProjH].Value, CultureInfo.InvariantCulture);
 
-        EdgeTexIncr = float.Parse(edgeNode.Attributes[AttrEdgeTexIncr].Value);
+        EdgeTexIncr = float.Parse(edgeNode.Attributes[AttrEdgeTexIncr].Value, CultureInfo.InvariantCulture);
         ColliderOn = isActiveEdge && (edgeNode.Attributes[AttrEdgeColliderOn].Value == "1");
         CapColliderOn = (edgeNode.Attributes[AttrEdgeCapColliderOn].Value == "1");
 
         XmlAttribute surfaceRatioAttr = edgeNode.Attributes[AttrEdgeSurfaceHeightRatio];
         if (surfaceRatioAttr != null)
-            EdgeSurfaceHeightRatio = float.Parse(surfaceRatioAttr.Value);
+            EdgeSurfaceHeightRatio = float.Parse(surfaceRatioAttr.Value, CultureInfo.InvariantCulture);
 
         // Assign z value now
         transform.localPosition = new Vector3(transform.localPosition.x, transform.localPosition.y, ZOffset);

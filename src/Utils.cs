@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -43,10 +44,10 @@ public static class Utils
         List<string> values = new List<string>();
         foreach (Vector3 v in list)
         {
-            values.Add(v.x.ToString());
-            values.Add(v.y.ToString());
+            values.Add(v.x.ToString(CultureInfo.InvariantCulture));
+            values.Add(v.y.ToString(CultureInfo.InvariantCulture));
             if (!isXYOnly)
-                values.Add(v.z.ToString());
+                values.Add(v.z.ToString(CultureInfo.InvariantCulture));
         }
         return string.Join(Separator, values);
     }
@@ -87,6 +88,6 @@ public static class Utils
 
     private static List<float> FloatListFromString(string str)
     {
-        return StringToStringList(str).ConvertAll(float.Parse);
+        return StringToStringList(str).ConvertAll(s => float.Parse(s, CultureInfo.InvariantCulture));
     }
 }

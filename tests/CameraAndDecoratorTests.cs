@@ -54,6 +54,7 @@ public class CameraAndDecoratorTests
     [Fact]
     public void DecoratorsSaveLoadIntoPooledSpritesAndCleanBackToThePool()
     {
+        using CommaCulture culture = new CommaCulture();
         Scene scene = Scene.Build();
         Decorator.LoadFromXml(LevelXml(), scene.DecorRoot);
         Transform[] made = Children(scene.DecorRoot);

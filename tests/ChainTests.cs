@@ -238,6 +238,7 @@ public class ChainTests
     [Fact]
     public void GetXmlAndLoadFromXmlRoundTripAChainedObject()
     {
+        using CommaCulture culture = new CommaCulture();
         ChainAttachable crate = MakeObject("Crate", ChainAttachable.Type.Crate, new Vector3(3, 4, 9));
         crate.transform.rotation = Quaternion.Euler(0, 0, 30);
         crate.transform.localScale = new Vector3(2, 2, 1);
@@ -352,6 +353,7 @@ public class ChainTests
     [Fact]
     public void ExpandablePlatformBuildsAStripTwoCapsAndItsCollider()
     {
+        using CommaCulture culture = new CommaCulture();
         GameObject holder = new GameObject("holder");
         holder.transform.position = new Vector3(10, 5, 0);
         ExpandableLO exp = PoolManager.Instance.FindInActiveObjectOfType(ObjectPool.PoolType.LObj_Expandable).GetComponent<ExpandableLO>();

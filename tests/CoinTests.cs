@@ -84,6 +84,7 @@ public class CoinTests
     [Fact]
     public void GetXmlWritesEachGroupOnceAndAReloadedLevelLaysOutOnlyItsOwnCoins()
     {
+        using CommaCulture culture = new CommaCulture();
         Scene scene = LoadCoinGroups();
         XmlDocument doc = new XmlDocument();
         XmlElement level = (XmlElement)doc.AppendChild(doc.CreateElement("level"));

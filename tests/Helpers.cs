@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -26,5 +27,21 @@ public static class Helpers
     public static Transform[] Children(Transform t)
     {
         return t.Cast<Transform>().ToArray();
+    }
+}
+
+// a culture that writes 1,5 for 1.5, as a level author's machine may; the old one is back on dispose
+public sealed class CommaCulture : IDisposable
+{
+    private readonly CultureInfo Previous = CultureInfo.CurrentCulture;
+
+    public CommaCulture()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+    }
+
+    public void Dispose()
+    {
+        CultureInfo.CurrentCulture = Previous;
     }
 }

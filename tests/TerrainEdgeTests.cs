@@ -23,6 +23,7 @@ public class TerrainEdgeTests
     [Fact]
     public void LoadFromXmlMakesAPooledEdgeOfEachEdgeNode()
     {
+        using CommaCulture culture = new CommaCulture();
         Scene scene = Scene.Build();
         scene.Level.LevelPositionOffset = new Vector3(5, 0, 0);
         Transform[] edges = LoadEdges(scene, LevelXml().SelectSingleNode("edge_list"));
@@ -52,6 +53,7 @@ public class TerrainEdgeTests
         Assert.Same(parts[0], activator.ColliderToDeActivate);
         Assert.Equal(join.x + 5, activator.transform.position.x, 3);
         Assert.Single(ridable.GetComponents<EdgeCollider2D>());
+        Assert.Equal(0.5f, ridable.localPosition.z);
 
         SortingGroup road1 = road.Find("Meshes").Find("Road_1").GetComponent<SortingGroup>();
         Assert.Equal(4, road1.sortingOrder);
@@ -167,6 +169,7 @@ public class TerrainEdgeTests
     [Fact]
     public void GetXmlSavesAnAuthoredEdgeThatLoadsBackToTheSamePoints()
     {
+        using CommaCulture culture = new CommaCulture();
         Scene scene = Scene.Build();
         Transform authored = new GameObject("Authored edges").transform;
         GameObject edgeG = scene.Pools.FindInActiveObjectOfType(ObjectPool.PoolType.Edge);
@@ -202,6 +205,7 @@ public class TerrainEdgeTests
         Assert.Equal("1,3", edgeE.GetAttribute("coin_gen_ids"));
         Assert.Equal("140,14,0", edgeE.SelectSingleNode("control_points").Attributes["col_splitter"].Value);
         Assert.Equal("road_cap", edgeE.GetAttribute("cap_tex"));
+        Assert.Equal("0.1", edgeE.GetAttribute("edge_surface_height_ratio"));
 
         scene.Level.LevelPositionOffset = new Vector3(100, 10, 0);
         Transform loaded = LoadEdges(scene, saved)[0];

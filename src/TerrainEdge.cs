@@ -999,8 +999,9 @@ public class TerrainEdge : MonoBehaviour
             edgeE.SetAttribute(AttrCoinGenNodeIds, coinStr);
         }
 
-        edgeE.SetAttribute(AttrMainTexName, MainTexture.name);
-        edgeE.SetAttribute(AttrCapTexName, CapTexture.name);
+        // LoadFromXml keeps only the texture names, so a loaded edge writes the names it read.
+        edgeE.SetAttribute(AttrMainTexName, (MainTexture == null) ? TextureName : MainTexture.name);
+        edgeE.SetAttribute(AttrCapTexName, (CapTexture == null) ? CapTextureName : CapTexture.name);
         edgeE.SetAttribute(AttrEdgeH, EdgeH.ToString(CultureInfo.InvariantCulture));
         edgeE.SetAttribute(AttrSmoothness, SmoothnessCheckAngle.ToString(CultureInfo.InvariantCulture));
         edgeE.SetAttribute(AttrEdgeZOffset, ZOffset.ToString(CultureInfo.InvariantCulture));

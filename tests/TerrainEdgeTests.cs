@@ -216,6 +216,8 @@ public class TerrainEdgeTests
         Assert.Equal(WallSetting.Type.Top, loadedCps[3].GetComponent<WallSetting>().WallType);
         Assert.Same(loadedCps[3], loadedCps[4].GetComponent<TrafficGenerator>().TargetT);
         Assert.Equal(2, loaded.GetComponents<EdgeCollider2D>().Length);
+        // a loaded edge holds only its texture names, and saves them
+        Assert.Equal("road_cap", ((XmlElement)TerrainEdge.GetXml(doc, scene.EdgeRoot, Vector2.zero, 1f).FirstChild).GetAttribute("cap_tex"));
         // the coin run between nodes 1 and 3
         Assert.InRange(Children(scene.CoinRoot)[0].Find("min").position.x, 120f, 160f);
     }

@@ -1100,6 +1100,14 @@ public class TerrainEdge : MonoBehaviour
             if (tGenS != null)
                 DestroyImmediate(tGenS);
 
+            CoinSetting coinS = nodeG.GetComponent<CoinSetting>();
+            if (coinS != null)
+                DestroyImmediate(coinS);
+
+            ColliderSplitter splitterS = nodeG.GetComponent<ColliderSplitter>();
+            if (splitterS != null)
+                DestroyImmediate(splitterS);
+
             nodeG.transform.localPosition = new Vector3(v.x, v.y, 0);
             
             if(coinGenNodeIds.Count>0)
@@ -1111,6 +1119,8 @@ public class TerrainEdge : MonoBehaviour
                     // CoinGenNodeXPosList is never cleared here. GenerateCoinsOnEdge uses it up
                     // later by removing entries.
                     CoinGenNodeXPosList.Add(nodeG.transform.position.x);
+                    // marked as the editor marks it, so saving the edge again keeps its coin run
+                    nodeG.AddComponent<CoinSetting>();
                     coinGenNodeIds.RemoveAt(0);
                 }
             }
@@ -1137,6 +1147,20 @@ public class TerrainEdge : MonoBehaviour
                 }
             }
             nodeI++;
+        }
+
+        // A splitter is saved at the position of a control point with a ColliderSplitter, so the
+        // nearest control point gets one again and saving the edge again keeps the splitter.
+        foreach (Vector3 splitterPos in ColliderSplitterPosList)
+        {
+            Transform nearestT = null;
+            foreach (Transform t in cpAnchorT)
+            {
+                if (t.tag == "edge_cp" && (nearestT == null || (t.position - splitterPos).sqrMagnitude < (nearestT.position - splitterPos).sqrMagnitude))
+                    nearestT = t;
+            }
+            if (nearestT.GetComponent<ColliderSplitter>() == null)
+                nearestT.gameObject.AddComponent<ColliderSplitter>();
         }
 
         // Assign the target now

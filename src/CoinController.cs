@@ -305,15 +305,16 @@ public class CoinController : MonoBehaviour {
 
 		// create the root node
 		XmlElement coinGroupListNode = doc.CreateElement("coin_group_list");
-		// Curve groups are not written: their edge makes them again from its coin_gen_ids on load.
-		List<CoinController> savedList = CoinControllerList.FindAll(c => c.MyType != Type.Curve);
-		coinGroupListNode.SetAttribute("count", savedList.Count.ToString());
+		coinGroupListNode.SetAttribute("count", CoinControllerList.Count.ToString());
 		
 		// create corresponding child nodes
-		foreach (CoinController controller in savedList) {
+		foreach (CoinController controller in CoinControllerList) {
 			XmlElement groupNode = (XmlElement)coinGroupListNode.AppendChild(doc.CreateElement("coin_controller"));
-			// Only diagonal or not is saved.
+			// Only diagonal or not is saved; a Curve group also writes its coin points, which
+			// reload it as a Curve.
 			groupNode.SetAttribute("is_diagonal", controller.IsDiagonal ? "1" : "0");
+			if (controller.MyType == Type.Curve)
+				groupNode.SetAttribute("points", Utils.Vector3ListToString(controller.CoinPosList.ConvertAll(v => (Vector3)v), true));
 			// Positions are written with two decimals, so reloaded corners may shift by up to
 			// 0.005.
 			groupNode.SetAttribute("min_point", string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.x) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.y) + "," + string.Format(CultureInfo.InvariantCulture, "{0:0.00}", controller.MinT.position.z));
@@ -353,6 +354,11 @@ public class CoinController : MonoBehaviour {
 				
                 // assign parent
 				groupC.MyType = (coin_controller.Attributes["is_diagonal"].Value == "1") ? Type.Diagonal : Type.Box;
+				XmlAttribute pointsAttr = coin_controller.Attributes["points"];
+				if (pointsAttr != null) {
+					groupC.MyType = Type.Curve;
+					groupC.CoinPosList.AddRange(Utils.Vector2ListfromString(pointsAttr.Value, levelOffsetV.x, levelOffsetV.y));
+				}
 				groupT.parent = coinRegionRootT.transform;
 				
 				// load points ; apply offset

@@ -1100,10 +1100,6 @@ public class TerrainEdge : MonoBehaviour
             if (tGenS != null)
                 DestroyImmediate(tGenS);
 
-            CoinSetting coinS = nodeG.GetComponent<CoinSetting>();
-            if (coinS != null)
-                DestroyImmediate(coinS);
-
             ColliderSplitter splitterS = nodeG.GetComponent<ColliderSplitter>();
             if (splitterS != null)
                 DestroyImmediate(splitterS);
@@ -1119,8 +1115,6 @@ public class TerrainEdge : MonoBehaviour
                     // CoinGenNodeXPosList is never cleared here. GenerateCoinsOnEdge uses it up
                     // later by removing entries.
                     CoinGenNodeXPosList.Add(nodeG.transform.position.x);
-                    // marked as the editor marks it, so saving the edge again keeps its coin run
-                    nodeG.AddComponent<CoinSetting>();
                     coinGenNodeIds.RemoveAt(0);
                 }
             }

@@ -123,8 +123,14 @@ public class CoinTests
         Assert.Equal(new Vector3(22, 0, HelperData.CoinZ), group.Find("max").position);
         MoveHeroTo(scene, 2f);
         Assert.Equal(points, CoinsOf(group).Select(c => (Vector2)c.position));
-        // its edge makes it again on load, so a saved level holds no copy of it
-        Assert.Equal("0", CoinController.GetXml(new XmlDocument(), scene.CoinRoot).GetAttribute("count"));
+        // saved with its points, it loads back as a curve group with the same coins
+        XmlDocument doc = new XmlDocument();
+        XmlElement level = (XmlElement)doc.AppendChild(doc.CreateElement("level"));
+        level.AppendChild(CoinController.GetXml(doc, scene.CoinRoot));
+        Scene reloaded = Scene.Build();
+        CoinController.LoadFromXml(level, reloaded.CoinRoot);
+        MoveHeroTo(reloaded, 2f);
+        Assert.Equal(points, CoinsOf(Assert.Single(Children(reloaded.CoinRoot))).Select(c => (Vector2)c.position));
     }
 
     [Fact]

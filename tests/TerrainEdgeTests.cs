@@ -216,10 +216,9 @@ public class TerrainEdgeTests
         Assert.Equal(WallSetting.Type.Top, loadedCps[3].GetComponent<WallSetting>().WallType);
         Assert.Same(loadedCps[3], loadedCps[4].GetComponent<TrafficGenerator>().TargetT);
         Assert.Equal(2, loaded.GetComponents<EdgeCollider2D>().Length);
-        // a loaded edge holds only its texture names, and saves them, its coin nodes and splitter
+        // a loaded edge holds only its texture names, and saves them and its splitter
         XmlElement resaved = (XmlElement)TerrainEdge.GetXml(doc, scene.EdgeRoot, Vector2.zero, 1f).FirstChild;
         Assert.Equal("road_cap", resaved.GetAttribute("cap_tex"));
-        Assert.Equal("1,3", resaved.GetAttribute("coin_gen_ids"));
         Assert.Equal("140,14,0", resaved.SelectSingleNode("control_points").Attributes["col_splitter"].Value);
         // the coin run between nodes 1 and 3
         Assert.InRange(Children(scene.CoinRoot)[0].Find("min").position.x, 120f, 160f);

@@ -383,8 +383,11 @@ public class CoinController : MonoBehaviour {
         // reset to default states ; return all objects to pool in the process
         for (int i = CoinControllerList.Count - 1; i >= 0; --i) {
             // do NOT dereference null entities in this container
-            if (CoinControllerList[i])
+            if (CoinControllerList[i]) {
+                // its deployed coins go back too, or they would come back with the reused group
+                CoinControllerList[i].CoinScriptList.ForEach(coin => coin.ReturnToPool());
                 PoolManager.Instance.ReturnObjectToPool(ObjectPool.PoolType.Coin_Region, CoinControllerList[i].gameObject);
+            }
             else
                 Debug.LogError("CoinControllerList[ i ] is null !");
         }

@@ -86,6 +86,7 @@ public class CoinTests
     {
         using CommaCulture culture = new CommaCulture();
         Scene scene = LoadCoinGroups();
+        MoveHeroTo(scene, 20f);
         XmlDocument doc = new XmlDocument();
         XmlElement level = (XmlElement)doc.AppendChild(doc.CreateElement("level"));
         XmlElement saved = (XmlElement)level.AppendChild(CoinController.GetXml(doc, scene.CoinRoot));
@@ -100,7 +101,7 @@ public class CoinTests
         Assert.Equal(0, scene.CoinRoot.childCount);
         Assert.All(loaded, g => Assert.False(g.gameObject.activeSelf));
 
-        // the saved groups load back into the same pooled groups
+        // the saved groups load back into the same pooled groups, without the coins they had
         scene.Level.LevelPositionOffset = new Vector3(100, 0, 0);
         CoinController.LoadFromXml(level, scene.CoinRoot);
         Assert.Same(loaded[0], scene.CoinRoot.GetChild(0));

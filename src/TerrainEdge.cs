@@ -1085,10 +1085,13 @@ public class TerrainEdge : MonoBehaviour
         }
 
         int nodeI = 0;
+        // the loaded nodes by their index; Control points may hold other children too
+        List<Transform> nodeTList = new List<Transform>();
         foreach (Vector2 v in cpPosList)
         {
             GameObject nodeG = PoolManager.Instance.FindInActiveObjectOfType(ObjectPool.PoolType.Terrain_CP);
             nodeG.transform.parent = cpAnchorT;
+            nodeTList.Add(nodeG.transform);
 
             WallSetting wallS = nodeG.GetComponent<WallSetting>();
             // Pooled control points can still carry components from an earlier level. Those are
@@ -1159,16 +1162,16 @@ public class TerrainEdge : MonoBehaviour
 
         // Assign the target now
         if(tGenTargetIdList.Count>0)
-        for(int i=0; i<cpAnchorT.childCount; i++)
+        for(int i=0; i<nodeTList.Count; i++)
         {
-            TrafficGenerator tG = cpAnchorT.GetChild(i).GetComponent<TrafficGenerator>();
+            TrafficGenerator tG = nodeTList[i].GetComponent<TrafficGenerator>();
             if (tG != null)
             {
                 // find the corresponding index
                 int tGensId = tGenIdList.IndexOf(i);
                 int targetCPId = tGenTargetIdList[tGensId];
                 if(targetCPId >= 0)
-                    tG.TargetT = cpAnchorT.GetChild(targetCPId);
+                    tG.TargetT = nodeTList[targetCPId];
             }
         }
 

@@ -1151,9 +1151,9 @@ public class TerrainEdge : MonoBehaviour
         foreach (Vector3 splitterPos in ColliderSplitterPosList)
         {
             Transform nearestT = null;
-            foreach (Transform t in cpAnchorT)
+            foreach (Transform t in nodeTList)
             {
-                if (t.tag == "edge_cp" && (nearestT == null || (t.position - splitterPos).sqrMagnitude < (nearestT.position - splitterPos).sqrMagnitude))
+                if (nearestT == null || (t.position - splitterPos).sqrMagnitude < (nearestT.position - splitterPos).sqrMagnitude)
                     nearestT = t;
             }
             if (nearestT.GetComponent<ColliderSplitter>() == null)

@@ -954,15 +954,15 @@ public class TerrainEdge : MonoBehaviour
         }
         points.SetAttribute(AttrData, Utils.Vector3ListToString(cpPosList, true));
 
-        XmlElement wSettingsActor = (XmlElement)edgeE.AppendChild(doc.CreateElement(WallSettingsListTag));
-        XmlElement tGenEE = (XmlElement)edgeE.AppendChild(doc.CreateElement(TrafficGenListTag));
+        XmlElement wSettingListE = (XmlElement)edgeE.AppendChild(doc.CreateElement(WallSettingsListTag));
+        XmlElement tGenListE = (XmlElement)edgeE.AppendChild(doc.CreateElement(TrafficGenListTag));
         // Node info
         string coinStr = string.Empty;
         for (int i=0; i<NodeInfoList.Count; i++)
         {
             if (NodeInfoList[i].IsWallSettingOn)
             {
-                XmlElement wSettingE = (XmlElement)wSettingsActor.AppendChild(doc.CreateElement(WallSettingTag));
+                XmlElement wSettingE = (XmlElement)wSettingListE.AppendChild(doc.CreateElement(WallSettingTag));
                 // Wall settings, traffic generators and coins refer to nodes by their index in
                 // NodeInfoList, so loading depends on the control points keeping the same child
                 // order.
@@ -972,9 +972,9 @@ public class TerrainEdge : MonoBehaviour
             }
             if (NodeInfoList[i].IsTrafficGenerator)
             {
-                XmlElement tGenE = (XmlElement)tGenEE.AppendChild(doc.CreateElement(TrafficGenTag));
+                XmlElement tGenE = (XmlElement)tGenListE.AppendChild(doc.CreateElement(TrafficGenTag));
                 tGenE.SetAttribute(AttrId, i.ToString());
-                tGenE.SetAttribute(AttrIsDirLeft, NodeInfoList[i].IsTrafficDirLfeft ? "1" : "0");
+                tGenE.SetAttribute(AttrIsDirLeft, NodeInfoList[i].IsTrafficDirLeft ? "1" : "0");
 
                 // check target transform
                 int targetId = -1;
@@ -1056,10 +1056,10 @@ public class TerrainEdge : MonoBehaviour
         else
             ColliderSplitterPosList.Clear();
 
-        XmlNode wsActorN = edgeNode.SelectSingleNode(WallSettingsListTag);
+        XmlNode wSettingListN = edgeNode.SelectSingleNode(WallSettingsListTag);
         List<int> wIdList = new List<int>();
         List<string> wDataStrList = new List<string>();
-        foreach (XmlNode wSettingN in wsActorN)
+        foreach (XmlNode wSettingN in wSettingListN)
         {
             wIdList.Add(int.Parse(wSettingN.Attributes[AttrId].Value));
             wDataStrList.Add(wSettingN.Attributes[AttrType].Value + AttrSeperator + wSettingN.Attributes[AttrTex].Value);
@@ -1067,12 +1067,12 @@ public class TerrainEdge : MonoBehaviour
         List<int> tGenIdList = new List<int>();
         List<int> tGenTargetIdList = new List<int>();
         List<bool> tGenIsDirLeftList = new List<bool>();
-        XmlNode tGenActorN = edgeNode.SelectSingleNode(TrafficGenListTag);
-        foreach(XmlNode tGenTag in tGenActorN)
+        XmlNode tGenListN = edgeNode.SelectSingleNode(TrafficGenListTag);
+        foreach(XmlNode tGenN in tGenListN)
         {
-            tGenIdList.Add(int.Parse(tGenTag.Attributes[AttrId].Value));
-            tGenTargetIdList.Add(int.Parse(tGenTag.Attributes[AttrTargetId].Value, CultureInfo.InvariantCulture));
-            tGenIsDirLeftList.Add(string.Equals("1", tGenTag.Attributes[AttrIsDirLeft].Value));
+            tGenIdList.Add(int.Parse(tGenN.Attributes[AttrId].Value));
+            tGenTargetIdList.Add(int.Parse(tGenN.Attributes[AttrTargetId].Value, CultureInfo.InvariantCulture));
+            tGenIsDirLeftList.Add(string.Equals("1", tGenN.Attributes[AttrIsDirLeft].Value));
         }
         TrafficGeneratorList.Clear();
 
@@ -1308,7 +1308,7 @@ public class TerrainEdge : MonoBehaviour
         public string WallTextureName;
 
         public bool IsTrafficGenerator;
-        public bool IsTrafficDirLfeft;
+        public bool IsTrafficDirLeft;
         public Transform TrafficTargetT;
 
         public bool IsCoinSettingOn;
@@ -1350,7 +1350,7 @@ public class TerrainEdge : MonoBehaviour
         public void SetTrafficGenData(bool isTrafficDirLeft, Transform tarT)
         {
             IsTrafficGenerator = true;
-            IsTrafficDirLfeft = isTrafficDirLeft;
+            IsTrafficDirLeft = isTrafficDirLeft;
             TrafficTargetT = tarT;
         }
 

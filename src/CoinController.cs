@@ -192,7 +192,7 @@ public class CoinController : MonoBehaviour {
 		int frame = 0;
 		// Spreads start frames by a tenth of the frame count so neighbouring coins do not blink in
 		// step; with 8 frames the increment truncates to 0 and all coins start together.
-		int frameIncr = (int)((float)numFrames * 0.1f);
+		int frameIncr = (int)(numFrames * 0.1f);
 		for (int i = CoinScriptList.Count - 1; i >= 0; --i) {
             if (CoinScriptList[i]) {
                 CoinScriptList[i].StartAnimation(frame);

@@ -58,7 +58,7 @@ public class ExpandableLO : LevelObject
     {
         float W = (RT.position - LT.position).magnitude;
         // Norm is perpendicular to the platform, so H is half the drawn thickness on each side.
-        Vector2 Dir = (Vector2) (RT.position - LT.position).normalized;
+        Vector2 Dir = (RT.position - LT.position).normalized;
         Vector2 Norm = new Vector2(-Dir.y, Dir.x);
         Vector2 startV2 = LT.position;
         Vector2 endV2 = RT.position;
@@ -110,7 +110,6 @@ public class ExpandableLO : LevelObject
             RCapTexName, "exp_lo_rc", "edge_segment", transform, transform.position);
         
         // set collider
-        Vector2 colPos = new Vector2(transform.position.x, transform.position.y);
         BoxCollider2D bc = GetComponent<BoxCollider2D>();
         bc.enabled = IsCollidable;
         if (IsCollidable == true) {
@@ -188,7 +187,7 @@ public class ExpandableLO : LevelObject
         RCapTexName = node.Attributes["r_cap_tex"].Value;
 
         string isCollidable = node.Attributes["is_collidable"].Value;
-        IsCollidable = isCollidable.Equals("1") == true ? true : false;
+        IsCollidable = isCollidable.Equals("1");
 
         IsOblique = node.Attributes["is_oblique"].Value.Equals("1");
         // The tag selects how the collider system treats this platform.

@@ -54,11 +54,11 @@ public class TerrainEdge : MonoBehaviour
    
     public Vector3 FirstControlPointPos
     {
-        get { return (Vector3)NodeInfoList[0].Vector; }
+        get { return NodeInfoList[0].Vector; }
     }
     public Vector3 LastControlPointPos
     { 
-        get { return (Vector3)NodeInfoList[NodeInfoList.Count - 1].Vector; }
+        get { return NodeInfoList[NodeInfoList.Count - 1].Vector; }
     }
     private bool IsActiveEdge;
 
@@ -1025,7 +1025,7 @@ public class TerrainEdge : MonoBehaviour
         XmlElement edgeListE = doc.CreateElement(EdgeListTag);
         foreach (Transform t in edgeRoot)
         {
-            XmlElement edgeE = (XmlElement)edgeListE.AppendChild(t.GetComponent<TerrainEdge>().GetXml(doc, org, parallaxScale));
+            edgeListE.AppendChild(t.GetComponent<TerrainEdge>().GetXml(doc, org, parallaxScale));
         }
 
         return edgeListE;

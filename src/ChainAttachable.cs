@@ -289,7 +289,7 @@ public class ChainAttachable : MonoBehaviour
     // Notify terrain touch: so can play cut sound
     public void NotifyTerrainTouch() {
         if (IsCut && CanPlayTerrainHitSound) {
-            string soundName = string.Empty;;
+            string soundName = string.Empty;
             switch (ObjectTYpe) {
                 case Type.Weight : soundName = "Ironball"; break;
                 case Type.WoodPlank : soundName = "Wood"; break;

@@ -38,9 +38,9 @@ public class DecoratorVehicle : PoolableObject
 		Speed = Random.Range(200f, 220f) * (isLeft ? -1f : 1f);
 		
 		MyTransform.position = pos;
-		MyTransform.rotation = Quaternion.Euler(0f, 0f, 0f);
+		MyTransform.rotation = Quaternion.identity;
 		SR.sprite = SpriteStorage.Instance.GetSprite(spriteName);
-		RB.velocity = new Vector2(0f, 0f);
+		RB.velocity = Vector2.zero;
 
 		var orientation = isLeft ? 1f : -1f;
 		// The x scale is flipped so the sprite faces its direction of travel.
